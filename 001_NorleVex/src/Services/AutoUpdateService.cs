@@ -130,7 +130,7 @@ public sealed class AutoUpdateService : IDisposable
                 // itself is not verified.
                 var securityProvider = new Ed25519Checker(
                     SecurityMode.OnlyVerifySoftwareDownloads,
-                    "IRpeosFBhCqo08Q843JBSf9wAf2ihxD5eA4N9FiZPfM=",
+                    UpdateConfig.Ed25519PublicKey,
                     "NetSparkle_Ed25519.pub");
 
                 var referencePath = ResolveReferenceAssemblyPath();
@@ -138,14 +138,14 @@ public sealed class AutoUpdateService : IDisposable
                 // without a path, NetSparkle's default is used.
                 var sparkle = referencePath is null
                     ? new SparkleUpdater(
-                        "https://updates.example/files/appcast.xml",
+                        UpdateConfig.AppCastUrl,
                         securityProvider)
                     : new SparkleUpdater(
-                        "https://updates.example/files/appcast.xml",
+                        UpdateConfig.AppCastUrl,
                         securityProvider,
                         referencePath);
 
-                sparkle.AppCastUrl = "https://updates.example/files/appcast.xml";
+                sparkle.AppCastUrl = UpdateConfig.AppCastUrl;
                 sparkle.UIFactory = new NorleVexUpdateUiFactory();
                 sparkle.LogWriter = new AppLoggerAdapter();
 

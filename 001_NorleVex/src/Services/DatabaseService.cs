@@ -23,7 +23,7 @@ namespace NorleVex.Services
             // and creates that folder first.
             if (string.IsNullOrWhiteSpace(databasePath))
             {
-                string dataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NorleVex");
+                string dataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "NorleVex");
                 Directory.CreateDirectory(dataPath);
                 path = Path.Combine(dataPath, "gallery.db");
             }

@@ -132,9 +132,9 @@ public partial class NorleVexWindowContent
         theme.Setters.Add(new Setter(TemplatedControl.ForegroundProperty, new ImmutableSolidColorBrush(0xFFFFFFFFu)));
         theme.Setters.Add(new Setter(ContentControl.HorizontalContentAlignmentProperty, HorizontalAlignment.Center));
         theme.Setters.Add(new Setter(ContentControl.VerticalContentAlignmentProperty, VerticalAlignment.Center));
-        theme.Setters.Add(new Setter(TemplatedControl.TemplateProperty, new FuncControlTemplate<Button>(CreatePillButtonChrome)));
+        theme.Setters.Add(new Setter(TemplatedControl.TemplateProperty, new FuncControlTemplate<Button>(CreateRoundIconButtonChrome)));
 
-        // Assumes CreatePillButtonChrome yields a Border named "Chrome", as the round chrome does.
+        // The round chrome yields the Border named "Chrome" that these selectors target.
         var pointerOverStyle = new Style(x => x.Nesting().Class(":pointerover").Template().OfType<Border>().Name("Chrome"));
         pointerOverStyle.Setters.Add(new Setter(Border.BackgroundProperty, new ImmutableSolidColorBrush(0x7A000000u)));
         theme.Children.Add(pointerOverStyle);

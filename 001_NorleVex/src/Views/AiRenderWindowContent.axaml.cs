@@ -36,7 +36,7 @@ public partial class NorleVexWindowContent : UserControl
 
         try
         {
-            await updater.CheckForUpdatesAsync(manual: false);
+            await updater.CheckForUpdatesAsync(silent: false);
         }
         catch (Exception ex)
         {

@@ -1,6 +1,7 @@
 using System.Net.Http;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
@@ -9,7 +10,6 @@ using Avalonia.Platform.Storage;
 using NorleVex.Converters;
 using NorleVex.Models;
 using NorleVex.Services;
-using NorleVex.Services.Backend;
 using NorleVex.ViewModels;
 using FluentIcons.Avalonia;
 using NorleVex.Controls;
@@ -30,9 +30,6 @@ using LibVLCSharp.Shared;
 using GTranslate;
 using NAudio.Wave;
 using Microsoft.Extensions.Configuration;
-using NetSparkleUpdater;
-using NetSparkleUpdater.UI.Avalonia;
-using NetSparkleUpdater.Interfaces;
 using AppLogger = NorleVex.Services.AppLogger;
 
 namespace NorleVex.Views;

@@ -21,7 +21,6 @@ using NorleVex.ViewModels;
 using Avalonia.Layout;
 using Avalonia.Platform;
 using Symbol = FluentIcons.Common.Symbol;
-using SymbolIconSource = FluentIcons.Avalonia.SymbolIconSource;
 
 namespace NorleVex.Views;
 

@@ -14,7 +14,6 @@ using FluentIcons.Avalonia;
 using NorleVex.Controls;
 using NorleVex.Services;
 using SkiaSharp;
-using LibVLCSharp.Avalonia;
 using LibVLCSharp.Shared;
 using NorleVex.Models;
 

@@ -9,18 +9,9 @@ using Avalonia.Media.Immutable;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.Input;
-using FluentIcons.Avalonia.Fluent;
 using Microsoft.Win32;
-using NorleVex.Controllers;
-using NorleVex.Controllers.Types.Actions.EditAction;
-using NorleVex.Core;
-using NorleVex.IO;
-using NorleVex.Controllers.Types.Debug;
 using LibVLCSharp.Shared;
 using Avalonia.Controls.ApplicationLifetimes;
-using NorleVex.IO.Composition;
-using NorleVex.Controllers.Output.Modes;
-using NorleVex.VLC;
 
 namespace NorleVex.Views;
 #pragma warning disable XAML0001
@@ -169,7 +160,7 @@ public partial class NorleVexWindowContent : UserControl
         theme.Setters.Add(new Setter(Layoutable.HeightProperty, 14d));
         theme.Setters.Add(new Setter(TemplatedControl.ForegroundProperty, new ImmutableSolidColorBrush(0xFFB9D5FFu)));
         theme.Setters.Add(new Setter(TemplatedControl.BackgroundProperty, new ImmutableSolidColorBrush(0x66FFFFFFu)));
-        theme.Setters.Add(new Setter(TemplatedControl.TemplateProperty, new FuncControlTemplate(CreateVolumeSliderTemplate)));
+        theme.Setters.Add(new Setter(TemplatedControl.TemplateProperty, new FuncControlTemplate(XamlClosure_1.Build_25)));
         return theme;
     }
 }

@@ -19,7 +19,7 @@ public partial class NorleVexWindowContent : UserControl
 {
     /// <summary>
     /// Builds one entry in code. Every binding is relative to the DataContext, so it must expose
-    /// ThumbnailPath, IsVideo, HasChildren, IsExpanded, ExpandToolTip and Children.
+    /// ThumbnailPath, IsVideo, HasChildren, IsExpanded, EditCountText and Children.
     /// </summary>
     private Control BuildThumbnailNode()
     {
@@ -159,7 +159,7 @@ public partial class NorleVexWindowContent : UserControl
         // TwoWay lets a click on the toggle write IsExpanded back to the item, which then drives
         // both glyphs and the child strip.
         expandToggle.Bind(ToggleButton.IsCheckedProperty, new Binding("IsExpanded") { Mode = BindingMode.TwoWay });
-        expandToggle.Bind(ToolTip.TipProperty, new Binding("ExpandToolTip"));
+        expandToggle.Bind(ToolTip.TipProperty, new Binding("EditCountText"));
         // The tooltip follows the pointer, shifted 8 right and 48 up, and appears after 500 ms.
         ToolTip.SetPlacement(expandToggle, PlacementMode.Pointer);
         ToolTip.SetHorizontalOffset(expandToggle, 8);
@@ -193,13 +193,11 @@ public partial class NorleVexWindowContent : UserControl
         // expanded.
         childScroller.Bind(Visual.IsVisibleProperty, new Binding("IsExpanded"));
 
-        // Each child is built by BuildThumbnailItem, not by this method. The item argument is
-        // ignored because the ItemsControl sets the item as DataContext and the template's
-        // bindings read from it.
+        // Each child is built by PropertiesTemplate, not by this method.
         var childItems = new ItemsControl
         {
-            ItemsPanel = new FuncTemplate<Panel?>(BuildThumbnailItemsPanel),
-            ItemTemplate = new FuncDataTemplate<object>((item, scope) => BuildThumbnailItem())
+            ItemsPanel = HorizontalItemsPanel,
+            ItemTemplate = new PropertiesTemplate(this)
         };
         childItems.Bind(ItemsControl.ItemsSourceProperty, new Binding("Children"));
         childScroller.Content = childItems;

@@ -5,7 +5,7 @@ using Avalonia.Data;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using NorleVex.Controls;
-using NorleVex.Core.Effects;
+using NorleVex.Models;
 
 namespace NorleVex.Views;
 public partial class NorleVexWindowContent : UserControl
@@ -23,7 +23,7 @@ public partial class NorleVexWindowContent : UserControl
 
         public bool Match(object? data)
         {
-            return data is EffectsProperty;
+            return data is ImageItem;
         }
     }
     public class PropertiesTemplate : IDataTemplate
@@ -41,7 +41,7 @@ public partial class NorleVexWindowContent : UserControl
         public Control? Build(object? data)
         {
             // Mirrors Match; other data gets no card.
-            if (data is not EffectsProperty property) return null;
+            if (data is not ImageItem property) return null;
             
             var thumb = new Border()
             {
@@ -56,8 +56,8 @@ public partial class NorleVexWindowContent : UserControl
             thumb.Classes.Add("editthumb");
 
             // Adds the "selected" class to the card while IsSelected is true.
-            thumb.BindClass("selected", new Binding(nameof(EffectsProperty.IsSelected)), null);
-            // Binds Tag to the whole EffectsProperty so the shared PointerPressed handler can tell
+            thumb.BindClass("selected", new Binding(nameof(ImageItem.IsSelected)), null);
+            // Binds Tag to the whole ImageItem so the shared PointerPressed handler can tell
             // from the sender which edit was pressed.
             thumb.Bind(Control.TagProperty, new Binding());
             thumb.PointerPressed += owner.EditThumbnail_PointerPressed;
@@ -75,7 +75,7 @@ public partial class NorleVexWindowContent : UserControl
                     Height = 54,
                     Stretch = Avalonia.Media.Stretch.Uniform,
                 };
-                image.Bind(AsyncThumbnailImage.PathProperty, new Binding(nameof(EffectsProperty.Path)));
+                image.Bind(AsyncThumbnailImage.PathProperty, new Binding(nameof(ImageItem.Path)));
                 thumbellipsepanel.Children.Add(image);
 
                 var mediaicon = new PathIcon()
@@ -87,8 +87,8 @@ public partial class NorleVexWindowContent : UserControl
                     HorizontalAlignment=Avalonia.Layout.HorizontalAlignment.Right,
                     VerticalAlignment = Avalonia.Layout.VerticalAlignment.Bottom,
                 };
-                // Shows the badge only for items whose IsMedia is true.
-                mediaicon.Bind(Visual.IsVisibleProperty, new Binding(nameof(EffectsProperty.IsMedia)));
+                // Shows the badge only for items whose IsVideo is true.
+                mediaicon.Bind(Visual.IsVisibleProperty, new Binding(nameof(ImageItem.IsVideo)));
                 // If MovieIconData is not found as a Geometry, Data becomes null and the badge
                 // draws nothing instead of throwing.
                 mediaicon.Data = owner.FindResource("MovieIconData") as Geometry;
@@ -172,7 +172,7 @@ public partial class NorleVexWindowContent : UserControl
 
         public bool Match(object? data)
         {
-            return data is EffectsProperty;
+            return data is ImageItem;
         }
     }
 }

@@ -506,7 +506,7 @@ namespace NorleVex.Views
                                 var endPosition = _lastVideoDuration;
                                 if (endPosition <= TimeSpan.Zero && _vlcPlayer is not null)
                                     endPosition = TimeSpan.FromMilliseconds(Math.Max(0, _vlcPlayer.Length));
-                                PlayVideo(_currentVideoItem, endPosition, pauseAfterStart: true);
+                                PlayVideo(_currentVideoItem, endPosition, pauseAfterSeek: true);
                             }
                             else
                             {

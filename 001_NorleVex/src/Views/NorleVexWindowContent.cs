@@ -21,10 +21,8 @@ namespace NorleVex.Views
             /// Builds the slider template: a Track whose decrease button, thumb and increase button
             /// are themed from resources.
             /// </summary>
-            public static object Build_25(IServiceProvider serviceProvider)
+            public static Control Build_25(TemplatedControl parent, INameScope? nameScope)
             {
-                var nameScope = serviceProvider.GetService(typeof(INameScope)) as INameScope;
-
                 var grid = new Grid();
                 grid.SetValue(Layoutable.VerticalAlignmentProperty, VerticalAlignment.Center, BindingPriority.Template);
 
@@ -45,7 +43,7 @@ namespace NorleVex.Views
                 var decreaseButton = new RepeatButton();
                 // Parts are set at template priority, so a local value set on a part still wins.
                 track.SetValue(Track.DecreaseButtonProperty, decreaseButton, BindingPriority.Template);
-                decreaseButton.SetValue(StyledElement.ThemeProperty, LoadControlTheme(serviceProvider, "QuickTimeSliderTrackTheme"), BindingPriority.Template);
+                decreaseButton.SetValue(StyledElement.ThemeProperty, LoadControlTheme(parent, "QuickTimeSliderTrackTheme"), BindingPriority.Template);
                 // The part before the thumb takes the slider's Foreground and the part after it
                 // takes the Background. This is how the filled portion is drawn, since both
                 // buttons share one theme.
@@ -53,11 +51,11 @@ namespace NorleVex.Views
 
                 var thumb = new Thumb();
                 track.SetValue(Track.ThumbProperty, thumb, BindingPriority.Template);
-                thumb.SetValue(StyledElement.ThemeProperty, LoadControlTheme(serviceProvider, "QuickTimeVolumeThumbTheme"), BindingPriority.Template);
+                thumb.SetValue(StyledElement.ThemeProperty, LoadControlTheme(parent, "QuickTimeVolumeThumbTheme"), BindingPriority.Template);
 
                 var increaseButton = new RepeatButton();
                 track.SetValue(Track.IncreaseButtonProperty, increaseButton, BindingPriority.Template);
-                increaseButton.SetValue(StyledElement.ThemeProperty, LoadControlTheme(serviceProvider, "QuickTimeSliderTrackTheme"), BindingPriority.Template);
+                increaseButton.SetValue(StyledElement.ThemeProperty, LoadControlTheme(parent, "QuickTimeSliderTrackTheme"), BindingPriority.Template);
                 increaseButton.Bind(TemplatedControl.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty));
 
                 return grid;
@@ -174,9 +172,9 @@ namespace NorleVex.Views
             /// Resolved once at build time. A resource that is not a ControlTheme yields null,
             /// leaving the part on its default theme.
             /// </summary>
-            private static ControlTheme? LoadControlTheme(IServiceProvider serviceProvider, string key)
+            private static ControlTheme? LoadControlTheme(TemplatedControl parent, string key)
             {
-                return new StaticResourceExtension(key).ProvideValue(serviceProvider) as ControlTheme;
+                return parent.FindResource(key) as ControlTheme;
             }
         }
     }

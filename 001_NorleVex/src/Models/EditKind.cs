@@ -1,0 +1,7 @@
+namespace NorleVex.Models;
+
+public enum EditKind
+{
+    Correction,
+    Stylization
+}

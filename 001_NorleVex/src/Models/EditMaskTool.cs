@@ -1,0 +1,9 @@
+namespace NorleVex.Models;
+
+public enum EditMaskTool
+{
+    None,
+    Rectangle,
+    Ellipse,
+    Pen
+}

@@ -1,0 +1,7 @@
+namespace NorleVex.Services;
+
+public interface IBrowserInterop
+{
+    string? LocalStorageGet(string key);
+    void LocalStorageSet(string key, string value);
+}

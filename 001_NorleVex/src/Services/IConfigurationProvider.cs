@@ -1,0 +1,8 @@
+using NorleVex.Models;
+
+namespace NorleVex.Services;
+
+public interface IConfigurationProvider
+{
+    AppConfig Load();
+}

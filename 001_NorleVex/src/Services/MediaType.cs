@@ -1,0 +1,7 @@
+namespace NorleVex.Services;
+
+public enum MediaType
+{
+    Image,
+    Video
+}
