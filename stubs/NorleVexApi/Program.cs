@@ -1,5 +1,6 @@
 // Stand-in for the NorleVex web API (render, edit, status, transcribe), which can't be had here.
-// Bound to 127.0.0.1; every /app call needs "Authorization: Bearer <key>" (else 401). Each result is
+// Bound to 127.0.0.1; every /app call needs "Authorization: Bearer <key>" (else 401), the key kept to
+// its ASCII letters and digits as the program's key dialog keeps it. Each result is
 // computed from its request with ffmpeg (Debian: ffmpeg, fonts-dejavu-core): an image of the prompt
 // and options over a colour taken from them, with the input image, at the requested aspect ratio; a
 // video of the requested length and resolution; an edit recoloured with its marked areas framed; a
@@ -23,6 +24,7 @@ if (string.IsNullOrWhiteSpace(key))
     Console.Error.WriteLine("usage: NorleVexApi --port 8787 --key <key>");
     return 2;
 }
+key = new string(key.Where(char.IsAsciiLetterOrDigit).ToArray());
 builder.WebHost.ConfigureKestrel(o => { o.Listen(IPAddress.Loopback, port); o.Limits.MaxRequestBodySize = null; });
 builder.Logging.SetMinimumLevel(LogLevel.Warning);
 var app = builder.Build();

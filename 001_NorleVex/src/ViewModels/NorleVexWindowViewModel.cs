@@ -1699,6 +1699,7 @@ namespace NorleVex.ViewModels
             OnPropertyChanged(nameof(IsImageModelVisible));
             OnPropertyChanged(nameof(IsVideoOptionsVisible));
             OnPropertyChanged(nameof(AreRenderOptionsEnabled));
+            OnPropertyChanged(nameof(AreEnvironmentOptionsEnabled));
             OnPropertyChanged(nameof(AreUserInputsEnabled));
             OnPropertyChanged(nameof(CanUseVoiceInput));
             OnPropertyChanged(nameof(IsPrimaryActionVisible));
@@ -1790,6 +1791,7 @@ namespace NorleVex.ViewModels
         partial void OnIsResultReviewActiveChanged(bool value)
         {
             OnPropertyChanged(nameof(AreRenderOptionsEnabled));
+            OnPropertyChanged(nameof(AreEnvironmentOptionsEnabled));
             OnPropertyChanged(nameof(AreUserInputsEnabled));
             OnPropertyChanged(nameof(CanUseVoiceInput));
             OnPropertyChanged(nameof(IsPrimaryActionVisible));
@@ -1806,6 +1808,7 @@ namespace NorleVex.ViewModels
             OnPropertyChanged(nameof(IsEditButtonVisible));
             OnPropertyChanged(nameof(IsResultActionsVisible));
             OnPropertyChanged(nameof(AreRenderOptionsEnabled));
+            OnPropertyChanged(nameof(AreEnvironmentOptionsEnabled));
             OnPropertyChanged(nameof(AreUserInputsEnabled));
             OnPropertyChanged(nameof(CanUseVoiceInput));
             OnPropertyChanged(nameof(IsPrimaryActionVisible));

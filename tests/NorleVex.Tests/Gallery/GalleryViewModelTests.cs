@@ -103,6 +103,22 @@ public sealed class GalleryViewModelTests : IDisposable
         Assert.Equal(review, vm.IsResultReviewActive);
     }
 
+    [Fact]
+    public void Leaving_a_review_enables_the_environment_options_again_and_says_so()
+    {
+        Insert("root", 0, env: "env.lake");
+        var vm = CreateViewModel();
+        vm.SelectedImage = vm.Images[0];
+        Assert.False(vm.AreEnvironmentOptionsEnabled);
+        var changed = new List<string?>();
+        vm.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+
+        vm.StartNewRequestFromScratch();
+
+        Assert.True(vm.AreEnvironmentOptionsEnabled);
+        Assert.Contains(nameof(vm.AreEnvironmentOptionsEnabled), changed);
+    }
+
     [AvaloniaFact]
     public void Api_key_dialog_keeps_only_ascii_letters_and_digits()
     {
