@@ -60,8 +60,8 @@ public partial class NorleVexWindowContent : UserControl
         _isTimelineDragging = false;
         // Reset so the previous video's duration is not shown for the new one.
         _lastVideoDuration = TimeSpan.Zero;
-        // Stored rather than applied here; ApplyPendingStartPosition consumes it and the pause
-        // flag.
+        // Stored rather than applied here; ApplyPendingStartPosition consumes it and
+        // InvalidateVideoImage the pause flag.
         _pendingStartPosition = startPosition;
         _pauseAfterPendingSeek = pauseAfterSeek;
 
@@ -539,7 +539,7 @@ public partial class NorleVexWindowContent : UserControl
     }
 
     /// <summary>
-    /// Aplica el seek/pausa pendiente si lo hubiera.
+    /// Aplica el seek pendiente si lo hubiera.
     /// </summary>
     private void ApplyPendingStartPosition()
     {
@@ -555,13 +555,8 @@ public partial class NorleVexWindowContent : UserControl
         try { player.Time = (long)Math.Round(position.TotalMilliseconds); }
         catch { }
 
-        if (_pauseAfterPendingSeek)
-        {
-            _pauseAfterPendingSeek = false;
-            try { player.SetPause(true); }
-            catch { }
-        }
-
+        // A pause asked for with the seek is left to InvalidateVideoImage: paused here, before the
+        // seek has drawn a frame, LibVLC keeps showing the frame from before it.
         UpdateVideoControls();
     }
 

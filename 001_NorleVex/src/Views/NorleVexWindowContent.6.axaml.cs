@@ -130,7 +130,9 @@ public partial class NorleVexWindowContent : UserControl
         track[~Track.ValueProperty] = new TemplateBinding(RangeBase.ValueProperty);
         track[~Track.OrientationProperty] = new TemplateBinding(Slider.OrientationProperty);
 
-        var decreaseButton = new RepeatButton();
+        // Named parts: a press on either button starts the Slider's own drag, so the thumb follows.
+        var decreaseButton = new RepeatButton { Name = "PART_DecreaseButton" };
+        scope.Register("PART_DecreaseButton", decreaseButton);
         track.SetValue(Track.DecreaseButtonProperty, decreaseButton, BindingPriority.Template);
         // The key must resolve to a ControlTheme from this control's resources; the "as" cast
         // yields null for a missing key or any other type.
@@ -143,7 +145,8 @@ public partial class NorleVexWindowContent : UserControl
         track.SetValue(Track.ThumbProperty, thumb, BindingPriority.Template);
         thumb.SetValue(StyledElement.ThemeProperty, parent.FindResource("QuickTimeTimelineThumbTheme") as ControlTheme, BindingPriority.Template);
 
-        var increaseButton = new RepeatButton();
+        var increaseButton = new RepeatButton { Name = "PART_IncreaseButton" };
+        scope.Register("PART_IncreaseButton", increaseButton);
         track.SetValue(Track.IncreaseButtonProperty, increaseButton, BindingPriority.Template);
         increaseButton.SetValue(StyledElement.ThemeProperty, parent.FindResource("QuickTimeSliderTrackTheme") as ControlTheme, BindingPriority.Template);
         // The unplayed part takes Background (0x61 alpha is 97/255, about 38% white), so the split

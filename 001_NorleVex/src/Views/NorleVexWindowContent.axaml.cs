@@ -502,11 +502,12 @@ namespace NorleVex.Views
                                 // Without looping, the item is replayed paused at its end so the
                                 // view stays on the last frame. If no duration was recorded, the
                                 // player's Length in milliseconds is used, clamped to 0 because it
-                                // can be negative when unknown.
+                                // can be negative when unknown. A seek to the very end shows no
+                                // frame, so the seek lands 100 ms before it.
                                 var endPosition = _lastVideoDuration;
                                 if (endPosition <= TimeSpan.Zero && _vlcPlayer is not null)
                                     endPosition = TimeSpan.FromMilliseconds(Math.Max(0, _vlcPlayer.Length));
-                                PlayVideo(_currentVideoItem, endPosition, pauseAfterSeek: true);
+                                PlayVideo(_currentVideoItem, TimeSpan.FromMilliseconds(Math.Max(0, endPosition.TotalMilliseconds - 100)), pauseAfterSeek: true);
                             }
                             else
                             {
@@ -548,6 +549,14 @@ namespace NorleVex.Views
         private void InvalidateVideoImage()
         {
             this.FindControl<Image>("CentralVideoImage")?.InvalidateVisual();
+            // The first frame drawn after a pending seek has been applied carries out its pause.
+            if (_pauseAfterPendingSeek && _pendingStartPosition is null)
+            {
+                _pauseAfterPendingSeek = false;
+                try { _vlcPlayer?.SetPause(true); }
+                catch { }
+                UpdateVideoControls();
+            }
         }
 
         private void RootThumbnail_PointerPressed(object? sender, PointerPressedEventArgs e)

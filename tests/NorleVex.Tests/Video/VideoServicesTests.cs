@@ -1,6 +1,9 @@
 using System.Diagnostics;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using NorleVex.Models;
@@ -66,9 +69,8 @@ public class VideoServicesTests
         Assert.False(File.Exists(thumbnail));
     }
 
-    // The speed cycle, the seek clamp and the time format, read off the controls of a playing clip.
-    [AvaloniaFact]
-    public async Task Playback_controls_cycle_the_speed_clamp_the_seek_and_show_whole_seconds()
+    // The clip playing in the view, once its length shows.
+    private static async Task<(Window, NorleVexWindowContent)> PlayClipAsync()
     {
         var config = new AppConfig();
         var vm = new NorleVexWindowViewModel(Guid.NewGuid().ToString(), new(
@@ -79,10 +81,19 @@ public class VideoServicesTests
         var window = new Window { Content = view };
         window.Show();
         vm.SelectedImage = new ImageItem { Path = Clip.Value, IsVideo = true };
-        var position = view.FindControl<TextBlock>("VideoPositionText")!;
         var duration = view.FindControl<TextBlock>("VideoDurationText")!;
         for (int i = 0; i < 100 && duration.Text != "00:00:03"; i++)
             await Task.Delay(50);
+        return (window, view);
+    }
+
+    // The speed cycle, the seek clamp and the time format, read off the controls of a playing clip.
+    [AvaloniaFact]
+    public async Task Playback_controls_cycle_the_speed_clamp_the_seek_and_show_whole_seconds()
+    {
+        var (window, view) = await PlayClipAsync();
+        var position = view.FindControl<TextBlock>("VideoPositionText")!;
+        var duration = view.FindControl<TextBlock>("VideoDurationText")!;
         Button Find(string tip) => view.GetLogicalDescendants().OfType<Button>().Single(b => ToolTip.GetTip(b) as string == tip);
         void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
@@ -96,6 +107,21 @@ public class VideoServicesTests
         Click(Find("Назад на 1 секунду"));
         Click(Find("Назад на 1 секунду"));
         Assert.Equal("00:00:00", position.Text);
+        window.Close();
+    }
+
+    // A press on the timeline's track drags the playhead.
+    [AvaloniaFact]
+    public async Task A_drag_from_the_track_seeks()
+    {
+        var (window, view) = await PlayClipAsync();
+        var timeline = view.FindControl<Slider>("VideoTimelineSlider")!;
+        Point At(double ratio) => timeline.TranslatePoint(new Point(6 + ratio * (timeline.Bounds.Width - 12), 8), window)!.Value;
+
+        window.MouseDown(At(0.5), MouseButton.Left);
+        window.MouseMove(At(0.85), RawInputModifiers.LeftMouseButton);
+        window.MouseUp(At(0.85), MouseButton.Left);
+        Assert.Equal(0.85 * timeline.Maximum, timeline.Value, 0.2);
         window.Close();
     }
 }
