@@ -136,12 +136,12 @@ async Task<string> RenderAsync(string id, QueueRequest r, bool edit)
         await File.WriteAllTextAsync(textFile, Wrap(r.Prompt, 40, 10) +
             $"\n\n{r.Model ?? "default"} · {r.AspectRatio ?? "16:9"} · {w}x{h}" + (video ? $" · {seconds} s" : ""));
         args.AddRange(["-f", "lavfi", "-i", $"color=c=0x{hash[0] / 2:x2}{hash[1] / 2:x2}{hash[2] / 2:x2}:s={w}x{h}:r=24" + (video ? $":d={seconds}" : "")]);
-        // The input image, fitted, over the colour; a video also gets a bar that runs its length.
+        // The input image, fitted, over the colour; a video also gets a marker that runs its length.
         if (input != null)
             args.AddRange(video ? ["-loop", "1", "-t", seconds.ToString(), "-i", input] : ["-i", input]);
         var graph = (input == null ? "[0:v]" : $"[1:v]scale={w}:{h}:force_original_aspect_ratio=decrease[in];[0:v][in]overlay=(W-w)/2:(H-h)/2,")
                     + Text(textFile, $"{Math.Min(w, h) / 24}", input == null ? "(h-th)/2" : "h-th-32")
-                    + (video ? $",drawbox=x=0:y=ih-16:w=iw*t/{seconds}:h=16:color=white:t=fill" : "");
+                    + (video ? $",drawtext=fontfile={Font}:text='▶':fontsize=16:fontcolor=white:x=(w-tw)*t/{seconds}:y=h-th-4" : "");
         args.AddRange(["-filter_complex", graph]);
         if (video)
             args.AddRange(["-t", seconds.ToString()]);
