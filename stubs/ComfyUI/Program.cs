@@ -4,8 +4,6 @@
 // each SaveImage/PreviewImage node, colours and pattern from a hash of those upstream nodes (and of a
 // LoadImage node's uploaded file). A workflow it cannot run ends in "execution_error".
 // Start: dotnet run --project stubs/ComfyUI -- --port 8188   (files under <temp>/comfyui-stand-in/<port>)
-using System.Buffers.Binary;
-using System.IO.Compression;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text;
@@ -277,33 +275,7 @@ static byte[] Draw(byte[] seed, int w, int h, int index) {
             };
             for (var c = 0; c < 3; c++) raw[y * stride + 1 + x * 3 + c] = (byte)(seed[c] + (seed[3 + c] - seed[c]) * (v + 1) / 2);
         }
-    using var png = new MemoryStream();
-    png.Write([137, 80, 78, 71, 13, 10, 26, 10]);
-    var header = new byte[13];
-    BinaryPrimitives.WriteInt32BigEndian(header, w);
-    BinaryPrimitives.WriteInt32BigEndian(header.AsSpan(4), h);
-    (header[8], header[9]) = (8, 2); // 8-bit RGB
-    Chunk(png, "IHDR", header);
-    using (var packed = new MemoryStream()) {
-        using (var zlib = new ZLibStream(packed, CompressionLevel.Optimal)) zlib.Write(raw);
-        Chunk(png, "IDAT", packed.ToArray());
-    }
-    Chunk(png, "IEND", []);
-    return png.ToArray();
-}
-
-static void Chunk(Stream png, string type, byte[] data) {
-    var chunk = new byte[data.Length + 12];
-    BinaryPrimitives.WriteInt32BigEndian(chunk, data.Length);
-    Encoding.ASCII.GetBytes(type, chunk.AsSpan(4));
-    data.CopyTo(chunk, 8);
-    var crc = ~0u;
-    foreach (var b in chunk.AsSpan(4, data.Length + 4)) {
-        crc ^= b;
-        for (var k = 0; k < 8; k++) crc = (crc & 1) != 0 ? 0xEDB88320 ^ (crc >> 1) : crc >> 1;
-    }
-    BinaryPrimitives.WriteUInt32BigEndian(chunk.AsSpan(data.Length + 8), ~crc);
-    png.Write(chunk);
+    return PngEncoder.Encode(raw, w, h);
 }
 
 record Job(int Number, string Id, JsonObject Prompt, string? ClientId);

@@ -3,7 +3,6 @@
 // answers the add-in's HTTP contract (NorleVex.Contracts) on 127.0.0.1 and draws a plain picture
 // (a gradient under a grid) of the requested size instead of the CAD view.
 // Run: dotnet run --project stubs/RengaAddin -- --port 60000 [--token T]
-using System.IO.Compression;
 using System.Security.Cryptography;
 using NorleVex.Contracts;
 
@@ -63,45 +62,6 @@ static class Png
             }
         }
 
-        using var zipped = new MemoryStream();
-        using (var z = new ZLibStream(zipped, CompressionLevel.Fastest, leaveOpen: true))
-            z.Write(raw);
-
-        var header = new byte[13];
-        WriteInt(header, 0, width);
-        WriteInt(header, 4, height);
-        header[8] = 8; // bit depth
-        header[9] = 2; // colour type: RGB
-
-        using var png = new MemoryStream();
-        png.Write([0x89, (byte)'P', (byte)'N', (byte)'G', 0x0D, 0x0A, 0x1A, 0x0A]);
-        Chunk(png, "IHDR", header);
-        Chunk(png, "IDAT", zipped.ToArray());
-        Chunk(png, "IEND", []);
-        return png.ToArray();
+        return PngEncoder.Encode(raw, width, height);
     }
-
-    static void Chunk(Stream s, string type, byte[] data)
-    {
-        var buf = new byte[data.Length + 12];
-        WriteInt(buf, 0, data.Length);
-        for (int i = 0; i < 4; i++) buf[4 + i] = (byte)type[i];
-        data.CopyTo(buf, 8);
-        WriteInt(buf, buf.Length - 4, (int)Crc(buf.AsSpan(4, data.Length + 4)));
-        s.Write(buf);
-    }
-
-    static uint Crc(ReadOnlySpan<byte> bytes)
-    {
-        uint c = 0xFFFFFFFF;
-        foreach (byte b in bytes)
-        {
-            c ^= b;
-            for (int k = 0; k < 8; k++) c = (c & 1) != 0 ? 0xEDB88320 ^ (c >> 1) : c >> 1;
-        }
-        return ~c;
-    }
-
-    static void WriteInt(byte[] buf, int at, int value) =>
-        System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(buf.AsSpan(at), value);
 }
