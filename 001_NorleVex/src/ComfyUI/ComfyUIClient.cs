@@ -111,13 +111,18 @@ namespace ComfyUI {
 
             using var ws = new ClientWebSocket();
             await ws.ConnectAsync(uri, cancellationToken);
+            // A prompt that finished before the socket opened sends no more messages; its history
+            // entry tells that it is done.
+            if (await GetHistoryAsync(promptId) != null)
+                return;
 
             var buffer = new byte[4096];
             var startTime = DateTime.UtcNow;
 
-            // The timeout is only checked between receives, and ReceiveAsync is bound only to the
-            // cancellation token, so a server that sends nothing can hold this wait past the
-            // timeout.
+            // Each receive is also bound to the timeout, so a server that sends nothing ends the
+            // wait in the TimeoutException below.
+            using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+            timeoutCts.CancelAfter(timeout);
             while (DateTime.UtcNow - startTime < timeout) {
                 // Leaving the loop on cancellation or on a close frame ends in the
                 // TimeoutException below, not in a cancellation exception.
@@ -126,9 +131,17 @@ namespace ComfyUI {
 
                 var segment = new ArraySegment<byte>(buffer);
                 WebSocketReceiveResult result;
+                // A message longer than the buffer arrives in several receives.
+                using var message = new MemoryStream();
 
                 try {
-                    result = await ws.ReceiveAsync(segment, cancellationToken);
+                    do {
+                        result = await ws.ReceiveAsync(segment, timeoutCts.Token);
+                        message.Write(buffer, 0, result.Count);
+                    } while (!result.EndOfMessage);
+                }
+                catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested) {
+                    break;
                 }
                 catch (WebSocketException wsEx) {
                     throw new WebSocketException("WebSocket error while waiting for prompt completion", wsEx);
@@ -142,8 +155,8 @@ namespace ComfyUI {
                     continue;
 
                 try {
-                    var json = Encoding.UTF8.GetString(buffer, 0, result.Count);
-                    var doc = JsonDocument.Parse(json);
+                    var json = Encoding.UTF8.GetString(message.GetBuffer(), 0, (int)message.Length);
+                    using var doc = JsonDocument.Parse(json);
 
                     var type = doc.RootElement.GetProperty("type").GetString();
 

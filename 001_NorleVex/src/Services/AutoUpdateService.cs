@@ -169,8 +169,17 @@ public sealed class AutoUpdateService : IDisposable
                 }
 
                 // Assigned before StartLoop so that the catch can dispose it if StartLoop throws,
-                // and so IsInitialized is already true.
-                _sparkle = sparkle;
+                // and so IsInitialized is already true. The disposed check and the assignment share
+                // Dispose's lock, so a Dispose in between either sees the updater or stops this one.
+                lock (_gate)
+                {
+                    if (_disposed)
+                    {
+                        sparkle.Dispose();
+                        return;
+                    }
+                    _sparkle = sparkle;
+                }
                 await sparkle.StartLoop(
                     true,
                     true,

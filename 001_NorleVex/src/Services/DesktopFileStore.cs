@@ -36,7 +36,7 @@ public class DesktopFileStore : IFileStore
             using var fs = File.OpenRead(uri);
             // A decode failure returns empty, the same as a missing file. Width and height are
             // truncated to whole numbers.
-            var bmp = new Avalonia.Media.Imaging.Bitmap(fs);
+            using var bmp = new Avalonia.Media.Imaging.Bitmap(fs);
             return $"{(int)bmp.Size.Width} x {(int)bmp.Size.Height}";
         }
         catch { return string.Empty; }

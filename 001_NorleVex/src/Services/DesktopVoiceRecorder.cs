@@ -1,4 +1,5 @@
 using NAudio.CoreAudioApi;
+using NAudio.Dmo;
 using NAudio.Wave;
 
 namespace NorleVex.Services;
@@ -10,10 +11,6 @@ namespace NorleVex.Services;
 public sealed class DesktopVoiceRecorder : IVoiceRecorder, IDisposable
 {
     private readonly object _gate = new();
-    /// <summary>
-    /// A file of this size or less is treated as holding no audio.
-    /// </summary>
-    private const int WavHeaderLength = 44;
     private WasapiCapture? _capture;
     private WaveFileWriter? _writer;
     private string? _path;
@@ -77,8 +74,12 @@ public sealed class DesktopVoiceRecorder : IVoiceRecorder, IDisposable
         await stopped.Task.ConfigureAwait(false);
 
         byte[] bytes;
+        long dataLength;
         lock (_gate)
         {
+            // The header's size depends on the capture format, so the audio written is taken
+            // from the writer before Cleanup disposes it.
+            dataLength = _writer?.Length ?? 0;
             // Cleanup disposes the WaveFileWriter, which completes the header sizes, so it must
             // come before the file is read.
             Cleanup();
@@ -87,7 +88,7 @@ public sealed class DesktopVoiceRecorder : IVoiceRecorder, IDisposable
         }
 
         // A header-only file means nothing was captured, so null is returned.
-        return bytes.Length <= WavHeaderLength ? null : new VoiceRecording(bytes, "wav");
+        return dataLength == 0 || bytes.Length == 0 ? null : new VoiceRecording(bytes, "wav");
     }
 
     private void OnDataAvailable(object? sender, WaveInEventArgs e)
@@ -111,7 +112,11 @@ public sealed class DesktopVoiceRecorder : IVoiceRecorder, IDisposable
 
         double sum = 0;
         int samples = 0;
-        if (format.Encoding == WaveFormatEncoding.IeeeFloat && format.BitsPerSample == 32)
+        // Shared-mode capture usually reports an extensible format, whose sub-format tells float
+        // from integer samples.
+        bool isFloat = format.Encoding == WaveFormatEncoding.IeeeFloat
+            || (format is WaveFormatExtensible extensible && extensible.SubFormat == AudioMediaSubtypes.MEDIASUBTYPE_IEEE_FLOAT);
+        if (isFloat && format.BitsPerSample == 32)
         {
             for (int i = 0; i + 4 <= bytes; i += 4)
             {

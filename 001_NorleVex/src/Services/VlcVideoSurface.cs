@@ -285,10 +285,12 @@ public sealed class VlcVideoSurface : IDisposable
 
                 using ILockedFramebuffer target = bitmap.Lock();
                 // The bitmap's stride can be wider than the frame pitch, so each row copies only
-                // the smaller of the two.
+                // the smaller of the two. A frame taller than a bitmap made for an earlier size
+                // copies only the rows the bitmap holds.
                 int rowBytes = Math.Min(_pitch, target.RowBytes);
+                int rows = Math.Min(_height, target.Size.Height);
 
-                for (int y = 0; y < _height; y++)
+                for (int y = 0; y < rows; y++)
                 {
                     Marshal.Copy(
                         _frameBuffer,

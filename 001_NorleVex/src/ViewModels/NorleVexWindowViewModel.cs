@@ -328,8 +328,10 @@ namespace NorleVex.ViewModels
 
             // Order is environment, season, time of day, weather. For example, "A red car." with
             // Forest and Dawn gives "A red car, in a deep forest …, at dawn with the first pale
-            // rays of sunrise". Trailing dots and spaces are stripped before the comma.
-            return prompt.TrimEnd('.', ' ') + ", " + string.Join(", ", descriptions);
+            // rays of sunrise". Trailing dots and spaces are stripped before the comma; an empty
+            // prompt gives the descriptions alone.
+            var subject = prompt.TrimEnd('.', ' ');
+            return (subject.Length > 0 ? subject + ", " : "") + string.Join(", ", descriptions);
         }
 
         // One service per settings source. `_remoteNorleVexService` is always
@@ -1602,6 +1604,9 @@ namespace NorleVex.ViewModels
             if (string.IsNullOrEmpty(imageItem.PromptId))
                 return;
 
+            // Taken before the children are removed: deleting a root also takes a selected edit.
+            var deletesSelection = SelectedImage == imageItem || imageItem.Children.Contains(SelectedImage);
+
             // Deleting a top-level item also deletes every child's record and file. The list is
             // copied because the children are removed afterwards.
             if (string.IsNullOrEmpty(imageItem.ParentId))
@@ -1623,7 +1628,7 @@ namespace NorleVex.ViewModels
 
             // Deleting the shown item clears the selection, which resets the window to the default
             // request through OnSelectedImageChanged.
-            if (SelectedImage == imageItem)
+            if (deletesSelection)
             {
                 SelectedImage = null;
                 SelectedRoot = null;
@@ -1642,7 +1647,7 @@ namespace NorleVex.ViewModels
                 _fileStore.Delete(imageItem.ThumbnailPath);
         }
 
-        public void DownloadImageItem(ImageItem imageItem)
+        public void DownloadImageItem(ImageItem imageItem, string destinationPath)
         {
             if (imageItem is null)
                 return;
@@ -1650,7 +1655,8 @@ namespace NorleVex.ViewModels
             if (string.IsNullOrEmpty(imageItem.PromptId))
                 return;
 
-            _fileStore.Delete(imageItem.Path);
+            // Any existing file at the destination is overwritten.
+            File.Copy(imageItem.Path, destinationPath, overwrite: true);
         }
 
         public void UpdateSelectedInputImage(string filePath)
@@ -1695,6 +1701,7 @@ namespace NorleVex.ViewModels
             OnPropertyChanged(nameof(IsMaskDrawingActive));
             OnPropertyChanged(nameof(IsChildSelected));
             OnPropertyChanged(nameof(IsRenderOptionsVisible));
+            OnPropertyChanged(nameof(IsEnvironmentOptionsVisible));
             OnPropertyChanged(nameof(IsMediaSelectionVisible));
             OnPropertyChanged(nameof(IsImageModelVisible));
             OnPropertyChanged(nameof(IsVideoOptionsVisible));
@@ -1813,6 +1820,7 @@ namespace NorleVex.ViewModels
             OnPropertyChanged(nameof(CanUseVoiceInput));
             OnPropertyChanged(nameof(IsPrimaryActionVisible));
             OnPropertyChanged(nameof(IsRenderOptionsVisible));
+            OnPropertyChanged(nameof(IsEnvironmentOptionsVisible));
             OnPropertyChanged(nameof(IsMediaSelectionVisible));
         }
 

@@ -491,7 +491,9 @@ namespace NorleVex.Views
                 Children = { bodyText, buttons }
             };
             var owner = TopLevel.GetTopLevel(this) as Window;
-            var icon = new WindowIcon(AssetLoader.Open(new Uri("avares://NorleVex/Assets/NorleVex.ico")));
+            // The icon is read when the WindowIcon is made, so the stream closes with this method.
+            using var iconStream = AssetLoader.Open(new Uri("avares://NorleVex/Assets/NorleVex.ico"));
+            var icon = new WindowIcon(iconStream);
             var dialog = new Window
             {
                 Title = Title,
@@ -525,7 +527,7 @@ namespace NorleVex.Views
             }
             else
             {
-                dialog.Show();
+                await ShowUntilClosedAsync(dialog);
             }
 
             return confirmed;
@@ -578,7 +580,7 @@ namespace NorleVex.Views
                 try
                 {
                     // Any existing file at the chosen path is overwritten.
-                    File.Copy(item.Path, localPath, overwrite: true);
+                    vm.DownloadImageItem(item, localPath);
                 }
                 catch (UnauthorizedAccessException ex)
                 {

@@ -296,6 +296,8 @@ public partial class NorleVexWindowContent : UserControl
         panel.Children.Add(buttonsPanel);
 
         var parentWindow = TopLevel.GetTopLevel(this) as Window;
+        // The icon is read when the WindowIcon is made, so the stream closes with this method.
+        using var iconStream = AssetLoader.Open(new Uri("avares://NorleVex/Assets/NorleVex.ico"));
         var dialog = new Window
         {
             Title = help.Title,
@@ -307,7 +309,7 @@ public partial class NorleVexWindowContent : UserControl
             WindowStartupLocation = parentWindow is not null
                 ? WindowStartupLocation.CenterOwner
                 : WindowStartupLocation.CenterScreen,
-            Icon = new WindowIcon(AssetLoader.Open(new Uri("avares://NorleVex/Assets/NorleVex.ico"))),
+            Icon = new WindowIcon(iconStream),
         };
         // The helper runs only after the window is open. The icon assigned in the initializer is
         // already set by then.
@@ -333,7 +335,7 @@ public partial class NorleVexWindowContent : UserControl
         if (parentWindow is not null)
             await dialog.ShowDialog(parentWindow);
         else
-            dialog.Show();
+            await ShowUntilClosedAsync(dialog);
 
         return choice;
     }
@@ -409,6 +411,8 @@ public partial class NorleVexWindowContent : UserControl
         panel.Children.Add(buttonsPanel);
 
         var parentWindow = TopLevel.GetTopLevel(this) as Window;
+        // The icon is read when the WindowIcon is made, so the stream closes with this method.
+        using var iconStream = AssetLoader.Open(new Uri("avares://NorleVex/Assets/NorleVex.ico"));
         var dialog = new Window
         {
             Title = "Создать новое изображение",
@@ -420,7 +424,7 @@ public partial class NorleVexWindowContent : UserControl
             WindowStartupLocation = parentWindow is not null
                 ? WindowStartupLocation.CenterOwner
                 : WindowStartupLocation.CenterScreen,
-            Icon = new WindowIcon(AssetLoader.Open(new Uri("avares://NorleVex/Assets/NorleVex.ico"))),
+            Icon = new WindowIcon(iconStream),
         };
         dialog.Opened += (_, _) =>
         {
@@ -444,9 +448,20 @@ public partial class NorleVexWindowContent : UserControl
         if (parentWindow is not null)
             await dialog.ShowDialog(parentWindow);
         else
-            dialog.Show();
+            await ShowUntilClosedAsync(dialog);
 
         return result;
     }
 
+    /// <summary>
+    /// Shows a dialog that has no owner window and completes when it closes, as ShowDialog does
+    /// with an owner, so the caller reads the choice only after the user has made it.
+    /// </summary>
+    private static Task ShowUntilClosedAsync(Window dialog)
+    {
+        var closed = new TaskCompletionSource();
+        dialog.Closed += (_, _) => closed.TrySetResult();
+        dialog.Show();
+        return closed.Task;
+    }
 }

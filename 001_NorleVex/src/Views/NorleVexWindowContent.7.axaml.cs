@@ -132,7 +132,7 @@ namespace NorleVex.Views
             // MaxHeight 22 caps the wrapped title, so text past that height is cut off.
             var title = new TextBlock
             {
-                FontSize = MaxZoom,
+                FontSize = 10,
                 MaxHeight = 22,
                 TextWrapping = TextWrapping.Wrap,
                 TextAlignment = TextAlignment.Center

@@ -180,9 +180,15 @@ namespace NorleVex.Views
                 handledEventsToo: false);
 
             // A new DataContext is re-hooked; the -=/+= pairs in the hook methods keep a repeated
-            // view model from being subscribed twice.
+            // view model from being subscribed twice, and a replaced one is unhooked first.
             DataContextChanged += (_, _) =>
             {
+                if (_hookedViewModel is not null)
+                {
+                    _hookedViewModel.PropertyChanged -= ViewModel_PropertyChanged;
+                    _hookedViewModel.Images.CollectionChanged -= Images_CollectionChanged;
+                }
+                _hookedViewModel = DataContext as NorleVexWindowViewModel;
                 HookSelectedImageChanged();
                 HookGalleryChanged();
                 UpdateApiKeyButtonVisibility();
@@ -367,10 +373,12 @@ namespace NorleVex.Views
 
         private void StartVoiceLevelMeter(NorleVexWindowViewModel vm)
         {
+            // The timer is made once and kept, so it samples whichever view model started it last.
+            _voiceLevelViewModel = vm;
             _voiceLevelTimer ??= new DispatcherTimer(
                 TimeSpan.FromMilliseconds(70),
                 DispatcherPriority.Background,
-                (_, _) => vm.SampleVoiceLevel());
+                (_, _) => _voiceLevelViewModel?.SampleVoiceLevel());
             _voiceLevelTimer.Start();
         }
 

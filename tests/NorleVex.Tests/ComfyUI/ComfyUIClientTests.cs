@@ -9,7 +9,7 @@ namespace NorleVex.Tests.ComfyUI;
 
 public sealed class ComfyUIClientTests {
     // A loopback ComfyUI: /prompt queues "p1", /ws sends Messages, /history answers History once the
-    // last message is on its way ("{}" before), /view answers the requested file name as the image's bytes.
+    // last message is on its way ("{}" before; at once when there are none), /view answers the requested file name as the image's bytes.
     private sealed class LoopbackServer : IDisposable {
         private readonly HttpListener _listener = new();
         private volatile bool _lastSent;
@@ -48,7 +48,7 @@ public sealed class ComfyUIClientTests {
             }
             var reply = Encoding.UTF8.GetBytes(ctx.Request.Url!.AbsolutePath switch {
                 "/prompt" => """{"prompt_id": "p1", "number": 0}""",
-                "/history" => _lastSent ? History : "{}",
+                "/history" => _lastSent || Messages.Length == 0 ? History : "{}",
                 _ => ctx.Request.QueryString["filename"] ?? "",
             });
             await ctx.Response.OutputStream.WriteAsync(reply);
@@ -66,6 +66,7 @@ public sealed class ComfyUIClientTests {
             Messages = ["binary preview",
                 """{"type": "executing", "data": {"node": null, "prompt_id": "other"}}""",
                 """{"type": "executing", "data": {"node": "3", "prompt_id": "p1"}}""",
+                "{\"type\": \"progress\", \"data\": {\"prompt_id\": \"p1\", \"note\": \"" + new string('x', 5000) + "\"}}",
                 """{"type": "execution_cached", "data": {"nodes": [], "prompt_id": "p1"}}""", Done],
             History = """
                 {"p0": {"outputs": {}}, "p1": {"outputs": {
@@ -84,19 +85,34 @@ public sealed class ComfyUIClientTests {
         Assert.Contains("/view?filename=b.png&subfolder=s&type=temp ", server.Requests);
     }
 
-    [Theory]
+    [Fact(Timeout = 30000)]
+    public async Task GetResultAsync_FindsAPromptThatEndedBeforeTheSocketOpened() {
+        using var server = new LoopbackServer {
+            History = """{"p1": {"outputs": {"9": {"images": [{"filename": "a.png"}]}}}}""",
+        };
+        using var client = new ComfyUIClient(server.Url);
+
+        var images = await client.GetResultAsync("{}", timeout: TimeSpan.FromSeconds(20),
+            cancellationToken: TestContext.Current.CancellationToken);
+
+        Assert.Equal(["a.png"], images.Select(Encoding.UTF8.GetString));
+    }
+
+    [Theory(Timeout = 30000)]
     [InlineData("""{"type": "execution_error", "data": {"prompt_id": "p1", "message": "No outputs", "exception": "ValueError"}}""",
         "Prompt execution failed: No outputs (Exception: ValueError)")]
     [InlineData(Done, "History not found for prompt p1")]
-    public async Task GetResultAsync_FailsOnExecutionErrorOrMissingHistory(string message, string expected) {
+    [InlineData("binary preview, then silence", "Prompt p1 did not complete within 3 seconds.")]
+    public async Task GetResultAsync_FailsOnExecutionErrorMissingHistoryOrTimeout(string message, string expected) {
         using var server = new LoopbackServer { Messages = [message], History = """{"p0": {"outputs": {}}}""" };
         using var client = new ComfyUIClient(server.Url);
 
-        var ex = await Assert.ThrowsAnyAsync<Exception>(() => client.GetResultAsync("{}", timeout: TimeSpan.FromSeconds(20),
+        var ex = await Assert.ThrowsAnyAsync<Exception>(() => client.GetResultAsync("{}", timeout: TimeSpan.FromSeconds(3),
             cancellationToken: TestContext.Current.CancellationToken));
 
         // An execution error reaches the caller wrapped as "Invalid message format".
-        var cause = Assert.IsType<InvalidOperationException>(ex.InnerException ?? ex);
+        var cause = ex.InnerException ?? ex;
+        Assert.IsType(message.StartsWith('{') ? typeof(InvalidOperationException) : typeof(TimeoutException), cause);
         Assert.Equal(expected, cause.Message);
     }
 

@@ -119,6 +119,40 @@ public sealed class GalleryViewModelTests : IDisposable
         Assert.Contains(nameof(vm.AreEnvironmentOptionsEnabled), changed);
     }
 
+    [Fact]
+    public void A_selected_edit_hides_the_environment_options_and_goes_with_its_root()
+    {
+        Insert("root", 0, env: "env.lake");
+        Insert("edit", 1, parent: "root");
+        var vm = CreateViewModel();
+        var changed = new List<string?>();
+        vm.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+
+        vm.SelectedImage = vm.Images[0].Children[0];
+
+        Assert.False(vm.IsEnvironmentOptionsVisible);
+        Assert.Contains(nameof(vm.IsEnvironmentOptionsVisible), changed);
+
+        vm.DeleteImageItem(vm.Images[0]);
+
+        Assert.Null(vm.SelectedImage);
+        Assert.Empty(vm.Images);
+    }
+
+    [Fact]
+    public void Downloading_an_item_copies_its_file_and_keeps_it()
+    {
+        var output = MakeFile("out.png");
+        Store.InsertPrompt(_project + "root", _project, "root", "", output, DateTime.UtcNow);
+        var vm = CreateViewModel();
+        var copy = Path.Combine(_dir, "copy.png");
+
+        vm.DownloadImageItem(vm.Images[0], copy);
+
+        Assert.True(File.Exists(output));
+        Assert.Equal(File.ReadAllBytes(output), File.ReadAllBytes(copy));
+    }
+
     [AvaloniaFact]
     public void Api_key_dialog_keeps_only_ascii_letters_and_digits()
     {
