@@ -270,7 +270,7 @@ namespace ComfyUI {
             response.EnsureSuccessStatusCode();
 
             var respText = await response.Content.ReadAsStringAsync();
-            var doc = JsonDocument.Parse(respText);
+            using var doc = JsonDocument.Parse(respText);
             var root = doc.RootElement;
             // Throws if the response has no "name" property; a null name becomes an empty string.
             var name = root.GetProperty("name").GetString();
