@@ -491,9 +491,7 @@ namespace NorleVex.Views
                 Children = { bodyText, buttons }
             };
             var owner = TopLevel.GetTopLevel(this) as Window;
-            // The icon is read when the WindowIcon is made, so the stream closes with this method.
-            using var iconStream = AssetLoader.Open(new Uri("avares://NorleVex/Assets/NorleVex.ico"));
-            var icon = new WindowIcon(iconStream);
+            var icon = LoadAppIcon();
             var dialog = new Window
             {
                 Title = Title,

@@ -296,8 +296,6 @@ public partial class NorleVexWindowContent : UserControl
         panel.Children.Add(buttonsPanel);
 
         var parentWindow = TopLevel.GetTopLevel(this) as Window;
-        // The icon is read when the WindowIcon is made, so the stream closes with this method.
-        using var iconStream = AssetLoader.Open(new Uri("avares://NorleVex/Assets/NorleVex.ico"));
         var dialog = new Window
         {
             Title = help.Title,
@@ -309,7 +307,7 @@ public partial class NorleVexWindowContent : UserControl
             WindowStartupLocation = parentWindow is not null
                 ? WindowStartupLocation.CenterOwner
                 : WindowStartupLocation.CenterScreen,
-            Icon = new WindowIcon(iconStream),
+            Icon = LoadAppIcon(),
         };
         // The helper runs only after the window is open. The icon assigned in the initializer is
         // already set by then.
@@ -411,8 +409,6 @@ public partial class NorleVexWindowContent : UserControl
         panel.Children.Add(buttonsPanel);
 
         var parentWindow = TopLevel.GetTopLevel(this) as Window;
-        // The icon is read when the WindowIcon is made, so the stream closes with this method.
-        using var iconStream = AssetLoader.Open(new Uri("avares://NorleVex/Assets/NorleVex.ico"));
         var dialog = new Window
         {
             Title = "Создать новое изображение",
@@ -424,7 +420,7 @@ public partial class NorleVexWindowContent : UserControl
             WindowStartupLocation = parentWindow is not null
                 ? WindowStartupLocation.CenterOwner
                 : WindowStartupLocation.CenterScreen,
-            Icon = new WindowIcon(iconStream),
+            Icon = LoadAppIcon(),
         };
         dialog.Opened += (_, _) =>
         {
@@ -451,6 +447,16 @@ public partial class NorleVexWindowContent : UserControl
             await ShowUntilClosedAsync(dialog);
 
         return result;
+    }
+
+    /// <summary>
+    /// The program's icon for a dialog. The icon is read when the WindowIcon is made, so the
+    /// stream closes here.
+    /// </summary>
+    private static WindowIcon LoadAppIcon()
+    {
+        using var stream = AssetLoader.Open(new Uri("avares://NorleVex/Assets/NorleVex.ico"));
+        return new WindowIcon(stream);
     }
 
     /// <summary>

@@ -33,7 +33,7 @@ public partial class NorleVexWindowContent : UserControl
     private LibVLC? _libVlc;
     private VlcVideoSurface? _videoSurface;
     private ImageItem? _currentVideoItem;
-    private NorleVexWindowViewModel? _hookedViewModel, _voiceLevelViewModel;
+    private NorleVexWindowViewModel? _hookedViewModel;
     private bool _isClosed, _isVideoPaused, _isMuted, _isLooping, _isVideoFullScreen;
     private bool _isTimelineUpdating, _isTimelineDragging, _isPointerOverQuickHud, _pauseAfterPendingSeek;
     private bool _isVideoOverlayVisible = true, _videoEngineEnabled, _thumbWheelLogged;

@@ -373,12 +373,12 @@ namespace NorleVex.Views
 
         private void StartVoiceLevelMeter(NorleVexWindowViewModel vm)
         {
-            // The timer is made once and kept, so it samples whichever view model started it last.
-            _voiceLevelViewModel = vm;
+            // The timer is made once and kept, so it samples the view model this view is hooked
+            // to now, not the one that first started it.
             _voiceLevelTimer ??= new DispatcherTimer(
                 TimeSpan.FromMilliseconds(70),
                 DispatcherPriority.Background,
-                (_, _) => _voiceLevelViewModel?.SampleVoiceLevel());
+                (_, _) => _hookedViewModel?.SampleVoiceLevel());
             _voiceLevelTimer.Start();
         }
 
