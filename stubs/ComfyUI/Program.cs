@@ -1,5 +1,5 @@
 // Stand-in for a ComfyUI server (none can be had here), plain: the HTTP and WebSocket routes that
-// 001_NorleVex/src/ComfyUI/ComfyUIClient.cs calls, bound to 127.0.0.1. It runs each queued workflow
+// NorleVex/src/ComfyUI/ComfyUIClient.cs calls, bound to 127.0.0.1. It runs each queued workflow
 // (API format) by drawing PNGs computed from it: size and batch from the latent-image node upstream of
 // each SaveImage/PreviewImage node, colours and pattern from a hash of those upstream nodes (and of a
 // LoadImage node's uploaded file). A workflow it cannot run ends in "execution_error".
