@@ -41,7 +41,7 @@ public partial class NorleVexWindowContent : UserControl
         public Control? Build(object? data)
         {
             // Mirrors Match; other data gets no card.
-            if (data is not ImageItem property) return null;
+            if (data is not ImageItem item) return null;
             
             var thumb = new Border()
             {
@@ -64,9 +64,9 @@ public partial class NorleVexWindowContent : UserControl
 
             // A Grid with no rows or columns stacks every child in one cell. Alignments alone then
             // place the badge bottom-right, delete top-right and download top-left over the image.
-            var thumbellipsepanel = new Grid();
+            var thumbnailGrid = new Grid();
 
-            thumb.Child = thumbellipsepanel;
+            thumb.Child = thumbnailGrid;
 
             {
                 var image = new AsyncThumbnailImage()
@@ -76,7 +76,7 @@ public partial class NorleVexWindowContent : UserControl
                     Stretch = Avalonia.Media.Stretch.Uniform,
                 };
                 image.Bind(AsyncThumbnailImage.PathProperty, new Binding(nameof(ImageItem.Path)));
-                thumbellipsepanel.Children.Add(image);
+                thumbnailGrid.Children.Add(image);
 
                 var mediaicon = new PathIcon()
                 {
@@ -92,7 +92,7 @@ public partial class NorleVexWindowContent : UserControl
                 // If MovieIconData is not found as a Geometry, Data becomes null and the badge
                 // draws nothing instead of throwing.
                 mediaicon.Data = owner.FindResource("MovieIconData") as Geometry;
-                thumbellipsepanel.Children.Add(mediaicon);
+                thumbnailGrid.Children.Add(mediaicon);
 
                 var deletebutton = new Button()
                 {
@@ -123,7 +123,7 @@ public partial class NorleVexWindowContent : UserControl
                 // Binds the whole item as CommandParameter. No Command is set, so this only gives
                 // the Click handler a way to find which edit the button belongs to.
                 deletebutton.Bind(Button.CommandParameterProperty, new Binding());
-                thumbellipsepanel.Children.Add(deletebutton);
+                thumbnailGrid.Children.Add(deletebutton);
                 ToolTip.SetTip(deletebutton, "Delete this edit");
                 ToolTip.SetPlacement(deletebutton, PlacementMode.Pointer);
                 ToolTip.SetHorizontalOffset(deletebutton, 8);
@@ -160,7 +160,7 @@ public partial class NorleVexWindowContent : UserControl
                 // As with the delete button, the parameter is the item itself, for the download
                 // Click handler to read.
                 downloadbutton.Bind(Button.CommandParameterProperty, new Binding());
-                thumbellipsepanel.Children.Add(downloadbutton);
+                thumbnailGrid.Children.Add(downloadbutton);
                 ToolTip.SetTip(downloadbutton, "Download this edit");
                 ToolTip.SetPlacement(downloadbutton, PlacementMode.Pointer);
                 ToolTip.SetHorizontalOffset(downloadbutton, 8);

@@ -193,7 +193,7 @@ namespace NorleVex.Views
             if (_touchPoints.Count == 1)
             {
                 _panPointerId = e.Pointer.Id;
-                _panLastParent = e.GetPosition(targetVisual);
+                _touchPanLastPoint = e.GetPosition(targetVisual);
                 _isPanning = true;
             }
             else if (_touchPoints.Count >= 2)
@@ -229,7 +229,7 @@ namespace NorleVex.Views
                 else
                 {
                     _panPointerId = _touchPoints.Keys.First();
-                    _panLastParent = _touchPoints[_panPointerId];
+                    _touchPanLastPoint = _touchPoints[_panPointerId];
                     _isPanning = true;
                 }
                 e.Handled = true;
@@ -314,10 +314,10 @@ namespace NorleVex.Views
                 }
 
                 var current = e.GetPosition(targetVisual);
-                var delta = current - _panLastParent;
+                var delta = current - _touchPanLastPoint;
                 translate.X += delta.X;
                 translate.Y += delta.Y;
-                _panLastParent = current;
+                _touchPanLastPoint = current;
                 ClampCentralImageTranslation(
                     image,
                     transformGroup.Children.OfType<ScaleTransform>().FirstOrDefault(),

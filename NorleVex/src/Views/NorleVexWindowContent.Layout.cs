@@ -50,7 +50,7 @@ public partial class NorleVexWindowContent : UserControl
     private EditMaskOverlay? _maskOverlay;
     private TranslateTransform? _panTransform;
     private ScaleTransform? _scaleTransform;
-    private Point _panStart, _lastTapPoint, _panLastParent;
+    private Point _panStart, _lastTapPoint, _touchPanLastPoint;
     private DateTime _lastTapUtc;
     private int _panPointerId = -1;
     private readonly Dictionary<int, Point> _touchPoints = new();

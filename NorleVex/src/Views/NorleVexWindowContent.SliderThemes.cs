@@ -163,7 +163,7 @@ public partial class NorleVexWindowContent : UserControl
         theme.Setters.Add(new Setter(Layoutable.HeightProperty, 14d));
         theme.Setters.Add(new Setter(TemplatedControl.ForegroundProperty, new ImmutableSolidColorBrush(0xFFB9D5FFu)));
         theme.Setters.Add(new Setter(TemplatedControl.BackgroundProperty, new ImmutableSolidColorBrush(0x66FFFFFFu)));
-        theme.Setters.Add(new Setter(TemplatedControl.TemplateProperty, new FuncControlTemplate(XamlClosure_1.Build_25)));
+        theme.Setters.Add(new Setter(TemplatedControl.TemplateProperty, new FuncControlTemplate(TemplateBuilders.BuildVolumeSliderTemplate)));
         return theme;
     }
 }

@@ -15,13 +15,13 @@ namespace NorleVex.Views
 {
     public partial class NorleVexWindowContent : UserControl
     {
-        private partial class XamlClosure_1
+        private partial class TemplateBuilders
         {
             /// <summary>
             /// Builds the slider template: a Track whose decrease button, thumb and increase button
             /// are themed from resources.
             /// </summary>
-            public static Control Build_25(TemplatedControl parent, INameScope? nameScope)
+            public static Control BuildVolumeSliderTemplate(TemplatedControl parent, INameScope? nameScope)
             {
                 var grid = new Grid();
                 grid.SetValue(Layoutable.VerticalAlignmentProperty, VerticalAlignment.Center, BindingPriority.Template);
@@ -62,9 +62,9 @@ namespace NorleVex.Views
             }
 
             /// <summary>
-            /// Horizontal row with 4 px gaps; Build_28 is identical.
+            /// Horizontal row with 4 px gaps; BuildSecondHorizontalRowPanel is identical.
             /// </summary>
-            public static object Build_26(IServiceProvider serviceProvider)
+            public static object BuildHorizontalRowPanel(IServiceProvider serviceProvider)
             {
                 var panel = new StackPanel();
                 panel.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal, BindingPriority.Template);
@@ -75,7 +75,7 @@ namespace NorleVex.Views
             /// <summary>
             /// Image aspect toggle. All paths resolve against the inherited DataContext.
             /// </summary>
-            public static object Build_27(IServiceProvider serviceProvider)
+            public static object BuildImageAspectToggle(IServiceProvider serviceProvider)
             {
                 var toggleButton = new ToggleButton();
                 // TwoWay, so clicking writes the new state back to the view model.
@@ -104,7 +104,7 @@ namespace NorleVex.Views
                 // The frame's size follows the bound values, so it redraws whenever they change.
                 frame.Bind(Layoutable.WidthProperty, new Binding("ImageWidthInSource"));
                 frame.Bind(Layoutable.HeightProperty, new Binding("MonitorAspect"));
-                frame.BorderBrush = new ImmutableSolidColorBrush(4291875024u);
+                frame.BorderBrush = new ImmutableSolidColorBrush(0xFFD0D0D0u);
                 frame.BorderThickness = new Thickness(1d, 1d, 1d, 1d);
                 frame.CornerRadius = new CornerRadius(1d, 1d, 1d, 1d);
                 frame.VerticalAlignment = VerticalAlignment.Center;
@@ -118,7 +118,7 @@ namespace NorleVex.Views
                 return toggleButton;
             }
 
-            public static object Build_28(IServiceProvider serviceProvider)
+            public static object BuildSecondHorizontalRowPanel(IServiceProvider serviceProvider)
             {
                 var panel = new StackPanel();
                 panel.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal, BindingPriority.Template);
@@ -127,9 +127,9 @@ namespace NorleVex.Views
             }
 
             /// <summary>
-            /// Same layout and bindings as the image toggle in Build_27; only the tooltip differs.
+            /// Same layout and bindings as the image toggle in BuildImageAspectToggle; only the tooltip differs.
             /// </summary>
-            public static object Build_29(IServiceProvider serviceProvider)
+            public static object BuildVideoAspectToggle(IServiceProvider serviceProvider)
             {
                 var toggleButton = new ToggleButton();
                 toggleButton.Bind(ToggleButton.IsCheckedProperty, new Binding("ForceOriginalAspectRatio")
@@ -154,7 +154,7 @@ namespace NorleVex.Views
                 content.Children.Add(frame);
                 frame.Bind(Layoutable.WidthProperty, new Binding("ImageWidthInSource"));
                 frame.Bind(Layoutable.HeightProperty, new Binding("MonitorAspect"));
-                frame.BorderBrush = new ImmutableSolidColorBrush(4291875024u);
+                frame.BorderBrush = new ImmutableSolidColorBrush(0xFFD0D0D0u);
                 frame.BorderThickness = new Thickness(1d, 1d, 1d, 1d);
                 frame.CornerRadius = new CornerRadius(1d, 1d, 1d, 1d);
                 frame.VerticalAlignment = VerticalAlignment.Center;

@@ -105,12 +105,7 @@ public partial class NorleVexWindowContent : UserControl
             var player = _vlcPlayer;
             var surface = _videoSurface;
             if (player is null || surface is null) return;
-            var state = player.State;
-            var vout = player.VoutCount;
-            var frames = surface.FrameCount;
-            var w = surface.Width;
-            var h = surface.Height;
-            AppLogger.Info($"[Video] State={state}, vout={vout}, frames={frames}, size={w}x{h}");
+            AppLogger.Info($"[Video] State={player.State}, vout={player.VoutCount}, frames={surface.FrameCount}, size={surface.Width}x{surface.Height}");
         }
         catch { }
     }
