@@ -1029,7 +1029,7 @@ namespace NorleVex.ViewModels
             }
 
             // A user instruction carrying the batch marker itself would corrupt the split.
-            if (originals.Any(instruction => instruction.Contains("@@NORLEVEX_REGION@@", StringComparison.Ordinal)))
+            if (originals.Any(instruction => instruction.Contains(EditPromptBuilder.InstructionMarker, StringComparison.Ordinal)))
             {
                 AppLogger.Warn("A region instruction contains the batch marker; sending the instructions untranslated.");
                 return originals;
@@ -1249,7 +1249,7 @@ namespace NorleVex.ViewModels
 
                 try
                 {
-                    var dims = _fileStore.GetSize(outputImagePath);
+                    var fileSize = _fileStore.GetSize(outputImagePath);
                     bool isVideo = mediaType == MediaType.Video;
                 var newOutputImageItem = new ImageItem
                     {
@@ -1257,7 +1257,7 @@ namespace NorleVex.ViewModels
                         Name = Path.GetFileName(outputImagePath),
                         Path = outputImagePath,
                         Dimensions = "Unknown",
-                        Size = dims ?? "",
+                        Size = fileSize ?? "",
                         Prompt = PromptText,
                         InputImagePath = persistedInputImagePath,
                         CreationDate = creationDate,
@@ -1430,7 +1430,7 @@ namespace NorleVex.ViewModels
                 // A stylization record stores the style's title; a correction record stores the
                 // untranslated assembled prompt. GetDisplayPrompt later strips the generated block
                 // from the latter.
-                var stylePrompt = IsStylizationMode && SelectedStyle is not null ? SelectedStyle.Title : editPrompt;
+                var storedPrompt = IsStylizationMode && SelectedStyle is not null ? SelectedStyle.Title : editPrompt;
 
                 try
                 {
@@ -1439,7 +1439,7 @@ namespace NorleVex.ViewModels
                     _galleryStore.InsertPrompt(
                         promptId,
                         _projectId,
-                        stylePrompt,
+                        storedPrompt,
                         sourcePath,
                         outputImagePath,
                         creationDate,
@@ -1465,7 +1465,7 @@ namespace NorleVex.ViewModels
                     Path = outputImagePath,
                     Dimensions = "Unknown",
                     Size = _fileStore.GetSize(outputImagePath),
-                    Prompt = stylePrompt,
+                    Prompt = storedPrompt,
                     UserPrompt = IsStylizationMode ? SelectedStyle?.Title ?? string.Empty : PromptText.Trim(),
                     InputImagePath = sourcePath,
                     CreationDate = creationDate,
@@ -1536,8 +1536,7 @@ namespace NorleVex.ViewModels
 
         private string GetErrorCode(Exception ex)
         {
-            var renderEx = RenderException.FindRootRenderException(ex);
-            return renderEx?.ErrorCode ?? "ERR-0000";
+            return RenderException.FindRootRenderException(ex)?.ErrorCode ?? "ERR-0000";
         }
 
         public void ShowError(string message)
@@ -1667,7 +1666,7 @@ namespace NorleVex.ViewModels
                 return;
             }
 
-            var inputItem = new ImageItem
+            SelectedInputImage = new ImageItem
             {
                 Name = _fileStore.GetFileName(filePath),
                 Path = filePath,
@@ -1676,7 +1675,6 @@ namespace NorleVex.ViewModels
                 Prompt = string.Empty,
                 IsVideo = IsVideoFile(filePath),
             };
-            SelectedInputImage = inputItem;
         }
 
         partial void OnSelectedImageChanged(ImageItem value)
