@@ -24,8 +24,7 @@ public static class DesktopPlatformServices
         public PlatformServicesImpl(AppConfig config)
         {
             // Config and Storage share this one AppConfig object.
-            var cfgProvider = new StaticConfigProvider(config);
-            Config = cfgProvider;
+            Config = new StaticConfigProvider(config);
             GalleryStore = new DesktopGalleryStore();
             Logger = new DesktopLogger();
             FileStore = new DesktopFileStore();

@@ -41,13 +41,13 @@ public static class VideoThumbnailService
 
     private static bool ExtractCore(string videoPath, string thumbnailPath, int width, int timeoutMs)
     {
-        MediaPlayer? mp = null;
+        MediaPlayer? player = null;
         Media? media = null;
         try
         {
             media = new Media(VlcInitializer.SharedLibVlc, videoPath, FromType.FromPath);
             media.AddOption(":no-audio");
-            mp = new MediaPlayer(media);
+            player = new MediaPlayer(media);
 
             // Start playing and wait for the first TimeChanged — the clock starts
             // once the muted decoder has delivered its first real frame, which
@@ -56,8 +56,8 @@ public static class VideoThumbnailService
             EventHandler<MediaPlayerTimeChangedEventArgs>? handler = null;
             // TimeChanged fires many times, so TrySetResult keeps only the first one.
             handler = (_, e) => { if (e.Time >= 0) { firstFrameTcs.TrySetResult(true); } };
-            mp.TimeChanged += handler;
-            mp.Play();
+            player.TimeChanged += handler;
+            player.Play();
 
             Task timeout = Task.Delay(timeoutMs);
             // Blocking here is fine because ExtractCore runs inside Task.Run. The timeout starts
@@ -70,7 +70,7 @@ public static class VideoThumbnailService
                 try
                 {
                     // A height of 0 keeps the aspect ratio at the given width.
-                    snapped = mp.TakeSnapshot(0, thumbnailPath, (uint)width, 0);
+                    snapped = player.TakeSnapshot(0, thumbnailPath, (uint)width, 0);
                 }
                 catch
                 {
@@ -78,8 +78,8 @@ public static class VideoThumbnailService
                 }
             }
 
-            mp.Stop();
-            mp.TimeChanged -= handler;
+            player.Stop();
+            player.TimeChanged -= handler;
             // A true result from TakeSnapshot is not enough on its own. The PNG must also be on
             // disk.
             return snapped && File.Exists(thumbnailPath);
@@ -90,7 +90,7 @@ public static class VideoThumbnailService
         }
         finally
         {
-            mp?.Dispose();
+            player?.Dispose();
             media?.Dispose();
         }
     }

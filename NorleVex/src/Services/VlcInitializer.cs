@@ -58,13 +58,13 @@ public static class VlcInitializer
 
             // A directory found on disk is tried first. If that fails, the default lookup is still
             // tried.
-            string? explicit_ = FindNativeDirectory();
-            if (explicit_ is not null)
+            string? explicitDirectory = FindNativeDirectory();
+            if (explicitDirectory is not null)
             {
                 try
                 {
-                    Core.Initialize(explicit_);
-                    NativeDirectory = explicit_;
+                    Core.Initialize(explicitDirectory);
+                    NativeDirectory = explicitDirectory;
                     _initialized = true;
                     _lastError = null;
                     return;

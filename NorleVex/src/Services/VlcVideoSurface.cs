@@ -81,11 +81,11 @@ public sealed class VlcVideoSurface : IDisposable
             byte[] chromaBytes = System.Text.Encoding.ASCII.GetBytes(Chroma);
             Marshal.Copy(chromaBytes, 0, chroma, chromaBytes.Length);
 
-            int officialWidth = (int)width;
-            int officialHeight = (int)height;
+            int frameWidth = (int)width;
+            int frameHeight = (int)height;
             // Rows are tightly packed. For example, 1920 px wide gives a 7680-byte pitch, and at
             // 1080 rows the buffer is 8,294,400 bytes.
-            int officialPitch = officialWidth * BytesPerPixel;
+            int framePitch = frameWidth * BytesPerPixel;
 
             lock (_frameLock)
             {
@@ -95,7 +95,7 @@ public sealed class VlcVideoSurface : IDisposable
                 }
 
                 // Buffers are reallocated only when the size changes. The same size reuses them.
-                if (_nativeBuffer == nint.Zero || _width != officialWidth || _height != officialHeight)
+                if (_nativeBuffer == nint.Zero || _width != frameWidth || _height != frameHeight)
                 {
                     if (_nativeBuffer != nint.Zero)
                     {
@@ -103,22 +103,22 @@ public sealed class VlcVideoSurface : IDisposable
                         _nativeBuffer = nint.Zero;
                     }
 
-                    _width = officialWidth;
-                    _height = officialHeight;
-                    _pitch = officialPitch;
+                    _width = frameWidth;
+                    _height = frameHeight;
+                    _pitch = framePitch;
                     _frameBuffer = new byte[_pitch * _height];
                     _nativeBuffer = Marshal.AllocHGlobal(_pitch * _height);
                 }
             }
 
-            pitches = (uint)officialPitch;
+            pitches = (uint)framePitch;
             // One line per row, matching the pitch * height buffer above.
             lines = height;
 
-            AppLogger.Info($"[Video] Format negotiated: {officialWidth}x{officialHeight}, pitch {officialPitch}");
+            AppLogger.Info($"[Video] Format negotiated: {frameWidth}x{frameHeight}, pitch {framePitch}");
             // The bitmap is created later on the UI thread. Until it exists, ApplyFrame drops
             // frames at its null check.
-            CreateBitmapOnUiThread(officialWidth, officialHeight);
+            CreateBitmapOnUiThread(frameWidth, frameHeight);
             return 1;
         }
         catch (Exception ex)
@@ -236,7 +236,7 @@ public sealed class VlcVideoSurface : IDisposable
                 // Alpha sits at bytes 3, 7, 11 and so on. This relies on pitch being exactly width
                 // * 4.
                 Span<byte> frame = _frameBuffer.AsSpan(0, _pitch * _height);
-                for (int i = 3; i < frame.Length; i += 4)
+                for (int i = 3; i < frame.Length; i += BytesPerPixel)
                 {
                     frame[i] = 255;
                 }
