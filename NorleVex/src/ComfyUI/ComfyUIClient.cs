@@ -35,12 +35,12 @@ namespace ComfyUI {
             return JsonSerializer.Deserialize<Dictionary<string, object>>(content) ?? new Dictionary<string, object>();
         }
 
-        public async Task<PromptExecutionResult> QueuePromptAsync(string workflow_prompt, string? clientId = null) {
+        public async Task<PromptExecutionResult> QueuePromptAsync(string workflowPrompt, string? clientId = null) {
             // A generated id is stored on the result so the caller can open the socket under the
             // same client id.
             var usedClientId = clientId ?? Guid.NewGuid().ToString();
             var payload = new JsonObject {
-                ["prompt"] = JsonNode.Parse(workflow_prompt),
+                ["prompt"] = JsonNode.Parse(workflowPrompt),
                 ["client_id"] = usedClientId
             };
 
@@ -98,16 +98,16 @@ namespace ComfyUI {
         private async Task WaitForPromptCompletionAsync(string promptId, TimeSpan timeout, string? clientId = null, CancellationToken cancellationToken = default) {
             // The scheme becomes wss only when the base URL starts with "https". The path is
             // replaced by "ws", dropping any path in the base URL.
-            var ub = new UriBuilder(_baseUrl) {
+            var uriBuilder = new UriBuilder(_baseUrl) {
                 Scheme = _baseUrl.StartsWith("https") ? "wss" : "ws",
                 Path = "ws"
             };
             // The socket uses the same client id the prompt was queued with, so that id's messages
             // and sid can be matched.
             if (!string.IsNullOrEmpty(clientId)) {
-                ub.Query = "clientId=" + Uri.EscapeDataString(clientId);
+                uriBuilder.Query = "clientId=" + Uri.EscapeDataString(clientId);
             }
-            var uri = ub.Uri;
+            var uri = uriBuilder.Uri;
 
             using var ws = new ClientWebSocket();
             await ws.ConnectAsync(uri, cancellationToken);
@@ -176,8 +176,8 @@ namespace ComfyUI {
                         var errorPromptId = data.GetProperty("prompt_id").GetString();
 
                         if (errorPromptId == promptId) {
-                            var exceptionMessage = data.TryGetProperty("exception", out var ex) ? ex.GetString() : null;
-                            var messageText = data.TryGetProperty("message", out var msg) ? msg.GetString() : null;
+                            var exceptionMessage = data.TryGetProperty("exception", out var exceptionElement) ? exceptionElement.GetString() : null;
+                            var messageText = data.TryGetProperty("message", out var messageElement) ? messageElement.GetString() : null;
                             throw new InvalidOperationException($"Prompt execution failed: {messageText ?? "Unknown error"} (Exception: {exceptionMessage ?? "Unknown"})");
                         }
                     } else if (type == "status") {
@@ -262,9 +262,9 @@ namespace ComfyUI {
             var fileName = destinationFileName ?? Path.GetFileName(localFilePath);
 
             using var content = new MultipartFormDataContent();
-            var pathContent = new ByteArrayContent(bytes);
-            pathContent.Headers.Add("Content-Type", GetImageContentType(fileName));
-            content.Add(pathContent, "image", fileName);
+            var imageContent = new ByteArrayContent(bytes);
+            imageContent.Headers.Add("Content-Type", GetImageContentType(fileName));
+            content.Add(imageContent, "image", fileName);
 
             var response = await _httpClient.PostAsync("/upload/image", content);
             response.EnsureSuccessStatusCode();

@@ -22,14 +22,14 @@ public static class AppLogger
 
     private static string ResolveLogDirectory()
     {
-        var localApplicationData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+        var applicationData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
         // Roaming ApplicationData is preferred; if it is blank or the folder cannot be created,
         // the temp directory is used instead.
-        if (!string.IsNullOrWhiteSpace(localApplicationData))
+        if (!string.IsNullOrWhiteSpace(applicationData))
         {
             try
             {
-                var preferredDirectory = Path.Combine(localApplicationData, "NorleVex", "logs");
+                var preferredDirectory = Path.Combine(applicationData, "NorleVex", "logs");
                 Directory.CreateDirectory(preferredDirectory);
                 return preferredDirectory;
             }
