@@ -12,7 +12,7 @@ public partial class NorleVexWindowContent : UserControl
 {
     /// <summary>
     /// Builds the same empty horizontal panel for any item. It matches the same type as
-    /// PropertiesTemplate, so which one applies depends on where each is used.
+    /// EditThumbnailTemplate, so which one applies depends on where each is used.
     /// </summary>
     public class ContainerTemplate : IDataTemplate
     {
@@ -26,14 +26,14 @@ public partial class NorleVexWindowContent : UserControl
             return data is ImageItem;
         }
     }
-    public class PropertiesTemplate : IDataTemplate
+    public class EditThumbnailTemplate : IDataTemplate
     {
         /// <summary>
         /// Supplies the event handlers and icon resources shared by every card.
         /// </summary>
         private readonly NorleVexWindowContent owner;
 
-        public PropertiesTemplate(NorleVexWindowContent owner)
+        public EditThumbnailTemplate(NorleVexWindowContent owner)
         {
             this.owner = owner;
         }

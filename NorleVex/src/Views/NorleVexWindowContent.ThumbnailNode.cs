@@ -193,11 +193,11 @@ public partial class NorleVexWindowContent : UserControl
         // expanded.
         childScroller.Bind(Visual.IsVisibleProperty, new Binding("IsExpanded"));
 
-        // Each child is built by PropertiesTemplate, not by this method.
+        // Each child is built by EditThumbnailTemplate, not by this method.
         var childItems = new ItemsControl
         {
             ItemsPanel = HorizontalItemsPanel,
-            ItemTemplate = new PropertiesTemplate(this)
+            ItemTemplate = new EditThumbnailTemplate(this)
         };
         childItems.Bind(ItemsControl.ItemsSourceProperty, new Binding("Children"));
         childScroller.Content = childItems;
