@@ -112,8 +112,11 @@ namespace ComfyUI {
             using var ws = new ClientWebSocket();
             await ws.ConnectAsync(uri, cancellationToken);
             // A prompt that finished before the socket opened sends no more messages; its history
-            // entry tells that it is done.
-            if (await GetHistoryAsync(promptId) != null)
+            // entry tells that it is done, and its status whether it failed.
+            var finishedEntry = await GetHistoryAsync(promptId);
+            if (finishedEntry?.Status?.Completed == false)
+                throw new InvalidOperationException("Prompt execution failed: Unknown error (Exception: Unknown)");
+            if (finishedEntry != null)
                 return;
 
             var buffer = new byte[4096];

@@ -17,6 +17,14 @@ namespace ComfyUI {
     public class HistoryEntry {
         [JsonPropertyName("outputs")]
         public Dictionary<string, NodeOutput>? Outputs { get; set; }
+
+        [JsonPropertyName("status")]
+        public PromptStatus? Status { get; set; }
+    }
+
+    public class PromptStatus {
+        [JsonPropertyName("completed")]
+        public bool Completed { get; set; }
     }
 
     public class NodeOutput {

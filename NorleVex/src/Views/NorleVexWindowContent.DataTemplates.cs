@@ -75,7 +75,7 @@ public partial class NorleVexWindowContent : UserControl
                     Height = 54,
                     Stretch = Avalonia.Media.Stretch.Uniform,
                 };
-                image.Bind(AsyncThumbnailImage.PathProperty, new Binding(nameof(ImageItem.Path)));
+                image.Bind(AsyncThumbnailImage.PathProperty, new Binding(nameof(ImageItem.ThumbnailPath)));
                 thumbnailGrid.Children.Add(image);
 
                 var mediaicon = new PathIcon()

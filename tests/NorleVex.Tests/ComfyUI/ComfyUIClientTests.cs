@@ -103,8 +103,12 @@ public sealed class ComfyUIClientTests {
         "Prompt execution failed: No outputs (Exception: ValueError)")]
     [InlineData(Done, "History not found for prompt p1")]
     [InlineData("binary preview, then silence", "Prompt p1 did not complete within 3 seconds.")]
-    public async Task GetResultAsync_FailsOnExecutionErrorMissingHistoryOrTimeout(string message, string expected) {
-        using var server = new LoopbackServer { Messages = [message], History = """{"p0": {"outputs": {}}}""" };
+    // A prompt that failed before the socket opened: no messages, its history entry says so.
+    [InlineData("", "Prompt execution failed: Unknown error (Exception: Unknown)",
+        """{"p1": {"outputs": {}, "status": {"status_str": "error", "completed": false}}}""")]
+    public async Task GetResultAsync_FailsOnExecutionErrorMissingHistoryOrTimeout(string message, string expected,
+        string history = """{"p0": {"outputs": {}}}""") {
+        using var server = new LoopbackServer { Messages = message == "" ? [] : [message], History = history };
         using var client = new ComfyUIClient(server.Url);
 
         var ex = await Assert.ThrowsAnyAsync<Exception>(() => client.GetResultAsync("{}", timeout: TimeSpan.FromSeconds(3),
@@ -112,7 +116,7 @@ public sealed class ComfyUIClientTests {
 
         // An execution error reaches the caller wrapped as "Invalid message format".
         var cause = ex.InnerException ?? ex;
-        Assert.IsType(message.StartsWith('{') ? typeof(InvalidOperationException) : typeof(TimeoutException), cause);
+        Assert.IsType(message.StartsWith("binary") ? typeof(TimeoutException) : typeof(InvalidOperationException), cause);
         Assert.Equal(expected, cause.Message);
     }
 

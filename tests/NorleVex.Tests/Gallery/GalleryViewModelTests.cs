@@ -2,6 +2,8 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.VisualTree;
+using NorleVex.Controls;
 using NorleVex.Models;
 using NorleVex.Services;
 using NorleVex.ViewModels;
@@ -151,6 +153,23 @@ public sealed class GalleryViewModelTests : IDisposable
 
         Assert.True(File.Exists(output));
         Assert.Equal(File.ReadAllBytes(output), File.ReadAllBytes(copy));
+    }
+
+    [AvaloniaFact]
+    public void An_expanded_video_edit_card_shows_its_extracted_frame()
+    {
+        Insert("root", 0, ext: ".mp4");
+        Insert("edit", 1, parent: "root", ext: ".mp4");
+        var frame = MakeFile(_project + "edit_thumb.png");
+        var vm = CreateViewModel();
+        var window = new Window { Content = new NorleVexWindowContent { DataContext = vm } };
+        window.Show();
+
+        vm.Images[0].IsExpanded = true;
+        window.UpdateLayout();
+
+        Assert.Contains(frame, window.GetVisualDescendants().OfType<AsyncThumbnailImage>().Select(image => image.Path));
+        window.Close();
     }
 
     [AvaloniaFact]
